@@ -80,7 +80,7 @@ namespace Rendario.Imaging
             this.contextAsString = imageContext;
         }
 
-        public AdornedImage(RawImage image, Memento context, IMetadataQuantified metadata, string imageContext) : this(image, context, imageContext)
+        public AdornedImage(RawImage image, Memento context, IMetadataQuantified metadata, string imageContext = null) : this(image, context, imageContext)
         {
             this.metadata = metadata;
         }

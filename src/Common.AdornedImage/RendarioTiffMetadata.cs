@@ -130,7 +130,7 @@ namespace Rendario.Imaging
 			return ByteArrayToString(hasher.ComputeHash(byteData));
 		}
 
-		private static string ByteArrayToString(byte[] ba)
+		internal static string ByteArrayToString(byte[] ba)
 		{
 			var hex = new StringBuilder(ba.Length * 2);
 			for (int i = 0; i < 4; i++)

@@ -437,7 +437,7 @@ namespace Rendario.Imaging
             var mcValues = m.Items.Values;
             foreach (MementoItem ev in mcValues)
             {
-                if (ev.Unit == MementoItemUnit.MementoItemSection)
+                if (ev.Unit == MementoItemUnit.MementoSection)
                 {
                     gen.MementoItemCollection coll = new gen.MementoItemCollection();
                     mc.AddSection(ev.Name, CreateMementoCollectionForCom(coll, (MementoItemSection)ev.Value));
@@ -460,7 +460,7 @@ namespace Rendario.Imaging
         {
             foreach (MementoItem s in mementoItems.Values)
             {
-                if (s.Unit == MementoItemUnit.MementoItemSection)
+                if (s.Unit == MementoItemUnit.MementoSection)
                 {
                     gen.MementoItemCollection icoll = new gen.MementoItemCollection();
                     coll.AddSection(s.Name, CreateMementoCollectionForCom(icoll, (MementoItemSection)s.Value));
