@@ -11,26 +11,37 @@ namespace Rendario.Common.Metadata
     /// What the instrument knew when it took an image, each value with its unit.
     /// </summary>
     [Serializable]
+    [DataContract]
     public class MetadataQuantified : IMetadataQuantified
     {
+        [DataMember]
         public CoreQuantified Core { get; set; }
 
+        [DataMember]
         public InstrumentQuantified Instrument { get; set; }
 
+        [DataMember]
         public AcquisitionQuantified Acquisition { get; set; }
 
+        [DataMember]
         public StageSettingsQuantified StageSettings { get; set; } = new StageSettingsQuantified();
 
+        [DataMember]
         public OpticsQuantified Optics { get; set; } = new OpticsQuantified();
 
+        [DataMember]
         public ScanSettingsQuantified ScanSettings { get; set; } = new ScanSettingsQuantified();
 
+        [DataMember]
         public VacuumPropertiesQuantified VacuumProperties { get; set; } = new VacuumPropertiesQuantified();
 
+        [DataMember]
         public BinaryResultQuantified BinaryResult { get; set; }
 
+        [DataMember]
         public List<ScanningDetectorQuantified> Detectors { get; set; } = new List<ScanningDetectorQuantified>();
 
+        [DataMember]
         public List<GisQuantified> GasInjectionSystems { get; set; } = new List<GisQuantified>();
 
         /// <summary>

@@ -7,6 +7,7 @@ namespace Rendario.Common.Quantities
     /// A value in SI units; the kind of quantity is its type.
     /// </summary>
     [Serializable]
+    [DataContract]
     [KnownType(typeof(Length))]
     [KnownType(typeof(Angle))]
     [KnownType(typeof(Voltage))]
@@ -22,11 +23,13 @@ namespace Rendario.Common.Quantities
             this.Value = value;
         }
 
-        public double Value { get; }
+        [DataMember]
+        public double Value { get; private set; }
     }
 
     /// <summary>Metres.</summary>
     [Serializable]
+    [DataContract]
     public class Length : Quantity
     {
         public Length(double value) : base(value) { }
@@ -34,6 +37,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Radians.</summary>
     [Serializable]
+    [DataContract]
     public class Angle : Quantity
     {
         public Angle(double value) : base(value) { }
@@ -41,6 +45,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Volts.</summary>
     [Serializable]
+    [DataContract]
     public class Voltage : Quantity
     {
         public Voltage(double value) : base(value) { }
@@ -48,6 +53,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Amperes.</summary>
     [Serializable]
+    [DataContract]
     public class Current : Quantity
     {
         public Current(double value) : base(value) { }
@@ -55,6 +61,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Seconds.</summary>
     [Serializable]
+    [DataContract]
     public class Time : Quantity
     {
         public Time(double value) : base(value) { }
@@ -62,6 +69,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Pascals.</summary>
     [Serializable]
+    [DataContract]
     public class Pressure : Quantity
     {
         public Pressure(double value) : base(value) { }
@@ -69,6 +77,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>Kelvins.</summary>
     [Serializable]
+    [DataContract]
     public class Temperature : Quantity
     {
         public Temperature(double value) : base(value) { }
@@ -76,6 +85,7 @@ namespace Rendario.Common.Quantities
 
     /// <summary>A plain factor, such as a gain.</summary>
     [Serializable]
+    [DataContract]
     public class Magnitude : Quantity
     {
         public Magnitude(double value) : base(value) { }
@@ -85,6 +95,7 @@ namespace Rendario.Common.Quantities
     /// A pair of quantities, such as a field of view or a shift.
     /// </summary>
     [Serializable]
+    [DataContract]
     public struct Point<T>
     {
         public Point(T x, T y)
@@ -93,8 +104,10 @@ namespace Rendario.Common.Quantities
             this.Y = y;
         }
 
-        public T X { get; }
+        [DataMember]
+        public T X { get; private set; }
 
-        public T Y { get; }
+        [DataMember]
+        public T Y { get; private set; }
     }
 }
