@@ -75,6 +75,19 @@ namespace Rendario.Imaging.Tests
         }
 
         [Fact]
+        public void Luminance8_BecomesAGreyIndexedBitmapAndBack()
+        {
+            var grey = new RawImage(3, 2, RawImage.Encoding.Luminance, 8, RawImage.Access.ReadWrite);
+            grey.GetWriteAccess<byte>()[1, 2] = 200;
+
+            var bitmap = grey.ToBitmap();
+
+            Assert.Equal(PixelFormat.Format8bppIndexed, bitmap.PixelFormat);
+            Assert.Equal(Color.FromArgb(200, 200, 200).ToArgb(), bitmap.GetPixel(2, 1).ToArgb());
+            Assert.Equal(TestData.Pixels<byte>(grey), TestData.Pixels<byte>(new RawImage(bitmap)));
+        }
+
+        [Fact]
         public void DataContractSerializer_KeepsAdornedImagePixels()
         {
             var saved = new AdornedImage(Gradient16(), null, "[User]");

@@ -116,6 +116,25 @@ namespace Rendario.Imaging.Tests
         }
 
         [Fact]
+        public void Load_RefusesCompressedAndBigEndianFiles()
+        {
+            var path = TestData.TempPath(".tif");
+            using (var tiff = Tiff.Open(path, "w"))
+            {
+                tiff.SetField(TiffTag.IMAGEWIDTH, 4);
+                tiff.SetField(TiffTag.IMAGELENGTH, 1);
+                tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
+                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
+                tiff.WriteScanline(new byte[] { 1, 2, 3, 4 }, 0);
+            }
+            Assert.Throws<NotSupportedException>(() => AdornedImageIO.Load(path));
+
+            File.WriteAllBytes(path, new byte[] { (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8 });
+            Assert.Throws<NotSupportedException>(() => AdornedImageIO.Load(path));
+        }
+
+        [Fact]
         public void Load_RebuildsMetadataFromTheMementoWhereThereIsNone()
         {
             var path = TestData.TempPath(".tif");
