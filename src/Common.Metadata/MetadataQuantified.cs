@@ -51,7 +51,7 @@ namespace Rendario.Common.Metadata
         {
             using (var text = new StringWriter())
             {
-                using (var writer = XmlWriter.Create(text))
+                using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
                 {
                     new DataContractSerializer(typeof(MetadataQuantified)).WriteObject(writer, this);
                 }
