@@ -28,7 +28,7 @@ namespace Rendario.Imaging.Tests
         public void Opc_SaveThenLoad_KeepsPixelsMementoAndText()
         {
             var path = TestData.TempPath(".opc");
-            var saved = new AdornedImage(Gradient16(), new Memento(TestData.ElectronMemento())) { ContextAsString = "[User]\r\nUser=operator\r\n" };
+            var saved = new AdornedImage(Gradient16(), new Memento(TestData.ElectronMemento())) { ContextAsString = "[User]\r\nUser=operator\r\nPixel=1 \u00b5m\r\n" };
 
             AdornedImageIO.SaveOpc(path, saved);
             var loaded = AdornedImageIO.LoadOpc(path);

@@ -711,7 +711,8 @@ namespace Rendario.Imaging.IO
                     {
                         partUri = System.IO.Packaging.PackUriHelper.CreatePartUri(new Uri("Context/Context.txt", UriKind.Relative));
                         var contextAsStringPart = opcPackage.CreatePart(partUri, "text/plain", System.IO.Packaging.CompressionOption.NotCompressed);
-                        contextAsStringPart.GetStream().Write(System.Text.Encoding.Default.GetBytes(image.ContextAsString), 0, image.ContextAsString.Length);
+                        byte[] contextAsStringBytes = System.Text.Encoding.Default.GetBytes(image.ContextAsString);
+                        contextAsStringPart.GetStream().Write(contextAsStringBytes, 0, contextAsStringBytes.Length);
                     }
                 }
             }
