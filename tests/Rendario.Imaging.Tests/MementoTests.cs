@@ -12,8 +12,13 @@ namespace Rendario.Imaging.Tests
         public void ConvertToMetadata_MapsTheActiveBeamAndIgnoresTheOthers()
         {
             var metadata = (MetadataQuantified)Memento.ConvertToMetadata(new Memento(TestData.ElectronMemento()));
+            var other = new MementoItemCollection();
+            other.AddSection("View", TestData.Section(("ActiveBeam", "Electron")));
+            other.AddSection("Detectors", TestData.Section(("Name", "TLD")));
+            var second = (MetadataQuantified)Memento.ConvertToMetadata(new Memento(other));
 
             TestData.AssertElectronMetadata(metadata);
+            Assert.Equal("TLD", Assert.Single(second.Detectors).DetectorName);
         }
 
         [Fact]

@@ -91,6 +91,7 @@ namespace Rendario.Imaging.Tests
             Assert.Equal("operator", metadata.Core.UserID);
             Assert.Equal("Rendario SEM 3", metadata.Instrument.InstrumentModel);
             Assert.Equal(Date, metadata.Acquisition.AcquisitionDatetime);
+            Assert.Equal(BeamType.ElectronBeam, metadata.Acquisition.BeamType);
         }
     }
 }

@@ -27,6 +27,7 @@ namespace Rendario.Imaging
                 case "Infrared": type = BeamType.InfraredBeam; break;
             }
             var ignoredBeams = GetIgnoredBeams(type);
+            scanningDetector = new ScanningDetectorQuantified();
 
             var volatileMetadata = new MetadataQuantified
             { 
@@ -39,7 +40,7 @@ namespace Rendario.Imaging
                     instrumentID: string.Empty,
                     acquisitionServer: Environment.MachineName),
                 Acquisition = new AcquisitionQuantified(
-                    acquisitionStartDateTime: DateTime.Now), 
+                    acquisitionStartDateTime: DateTime.Now) { BeamType = type }, 
             };
             volatileMetadata.StageSettings.StagePosition = new StagePositionQuantified(
                         x: new Length(Double.NaN),
@@ -108,7 +109,8 @@ namespace Rendario.Imaging
             return new List<string>();
         }
 
-        private static readonly ScanningDetectorQuantified scanningDetector = new ScanningDetectorQuantified();
+        [ThreadStatic]
+        private static ScanningDetectorQuantified scanningDetector;
 
         private static MementoItemSection CreateDotNetMementoCollection(MementoItemSection coll, MetadataQuantified metadata, gen.IMementoSection mementoItems)
         {
