@@ -591,9 +591,9 @@ namespace Rendario.Imaging.IO
                             for (var xindex = 0; xindex < width; xindex++)
                             {
                                 // Fill the raw image RGB 32 pix from 8 by 8 by 8
-                                writeAccess[yindex, xindex] = Color.FromArgb(pixelDataArray[wptr],
+                                writeAccess[yindex, xindex] = Color.FromArgb(pixelDataArray[wptr + 2],
                                                                              pixelDataArray[wptr + 1],
-                                                                             pixelDataArray[wptr + 2]);
+                                                                             pixelDataArray[wptr]);
                                 wptr += masks.Count;
                             }
                         return image;
@@ -608,10 +608,10 @@ namespace Rendario.Imaging.IO
                             for (var xindex = 0; xindex < width; xindex++)
                             {
                                 // Fill the raw image RGB 32 pix from 8 by 8 by 8
-                                writeAccess[yindex, xindex] = Color.FromArgb(pixelDataArray[wptr],
-                                                                             pixelDataArray[wptr + 1],
+                                writeAccess[yindex, xindex] = Color.FromArgb(pixelDataArray[wptr + 3],
                                                                              pixelDataArray[wptr + 2],
-                                                                             pixelDataArray[wptr + 2]);
+                                                                             pixelDataArray[wptr + 1],
+                                                                             pixelDataArray[wptr]);
                                 wptr += masks.Count;
                             }
                         return image;
