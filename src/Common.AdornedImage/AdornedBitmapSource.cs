@@ -62,10 +62,10 @@ namespace Rendario.Imaging
                 if (this.pixelData == null)
                 {
                     // This is used to parse the pixel data into a byte array
-                    var bytesPerPixel = this.image.PixelWidth * this.image.Format.BitsPerPixel / 8;
-                    var data = new byte[this.image.PixelHeight * bytesPerPixel];
+                    var stride = this.image.PixelWidth * this.image.Format.BitsPerPixel / 8;
+                    var data = new byte[this.image.PixelHeight * stride];
 
-                    this.image.CopyPixels(new Int32Rect(0, 0, this.image.PixelWidth, this.image.PixelHeight), data, bytesPerPixel, 0);
+                    this.image.CopyPixels(new Int32Rect(0, 0, this.image.PixelWidth, this.image.PixelHeight), data, stride, 0);
                     this.pixelData = data;
                 }
 

@@ -88,8 +88,8 @@ namespace Rendario.Imaging
                     return new Tuple<RawImage, IntPtr>(image16, image16.GetWriteAccess<ushort>().Ptr(0));
 
                 case 32:
-                    var image32i = new RawImage(new System.Drawing.Size(width, height), RawImage.Encoding.Float, 32, 0, 4, 4 * width, RawImage.Access.Write);
-                    return new Tuple<RawImage, IntPtr>(image32i, image32i.GetWriteAccess<float>().Ptr(0));
+                    var image32 = new RawImage(new System.Drawing.Size(width, height), RawImage.Encoding.Float, 32, 0, 4, 4 * width, RawImage.Access.Write);
+                    return new Tuple<RawImage, IntPtr>(image32, image32.GetWriteAccess<float>().Ptr(0));
 
                 default:
                     throw new NotSupportedException("Datatype not supported");

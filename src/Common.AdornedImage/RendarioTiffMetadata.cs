@@ -118,14 +118,14 @@ namespace Rendario.Imaging
 			hasher.Initialize();
 			var buffer = Encoding.UTF8.GetBytes("Rendario Company");
 
-			var bitsPerPixel = bmp.Format.BitsPerPixel / 8;
+			var bytesPerPixel = bmp.Format.BitsPerPixel / 8;
 
-			byte[] byteData = new byte[bmp.PixelWidth * bmp.PixelHeight * bitsPerPixel + buffer.Length]; //Allocate buffer for image
+			byte[] byteData = new byte[bmp.PixelWidth * bmp.PixelHeight * bytesPerPixel + buffer.Length]; //Allocate buffer for image
 			for (int i = 0; i < buffer.Length; i++)
 			{
 				byteData[i] = buffer[i];
 			}
-			bmp.CopyPixels(new Int32Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight), byteData, bmp.PixelWidth * bitsPerPixel, buffer.Length);
+			bmp.CopyPixels(new Int32Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight), byteData, bmp.PixelWidth * bytesPerPixel, buffer.Length);
 
 			return ByteArrayToString(hasher.ComputeHash(byteData));
 		}
