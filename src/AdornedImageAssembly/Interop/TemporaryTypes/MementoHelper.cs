@@ -62,13 +62,11 @@ namespace Rendario.Imaging
                 }
                 if (m.Unit == gen.enMementoItemUnit.cMementoItemSection)
                 {
-                    MementoItemSection mis = new MementoItemSection();
-                    mic.AddSection(m.Name, CreateDotNetMementoCollection(mis, volatileMetadata, (gen.IMementoSection)m.Value));
+                    mic.AddSection(m.Name, CreateDotNetMementoCollection(new MementoItemSection(), volatileMetadata, (gen.IMementoSection)m.Value));
                 }
                 else
                 {
-                    MementoItemUnit mementoUnit = (MementoItemUnit)(m.Unit);
-                    mic.AddItem(m.Name, mementoUnit, m.Value);
+                    mic.AddItem(m.Name, (MementoItemUnit)m.Unit, m.Value);
                 }
             }
 
@@ -124,8 +122,7 @@ namespace Rendario.Imaging
                         {
                             if (s.Unit == gen.enMementoItemUnit.cMementoItemSection)
                             {
-                                MementoItemSection mis = new MementoItemSection();
-                                coll.AddSection(s.Name, CreateDotNetMementoCollection(mis, metadata, (gen.IMementoSection)s.Value));
+                                coll.AddSection(s.Name, CreateDotNetMementoCollection(new MementoItemSection(), metadata, (gen.IMementoSection)s.Value));
                             }
                             else
                             {
@@ -142,8 +139,7 @@ namespace Rendario.Imaging
 
         private static void CreateDotNetMementoCollectionHelper(MementoItemSection coll, MetadataQuantified metadata, gen.IMementoItem mItem)
         {
-            MementoItemUnit mementoUnit = (MementoItemUnit)(mItem.Unit);
-            coll.AddItem(mItem.Name, mementoUnit, mItem.Value);
+            coll.AddItem(mItem.Name, (MementoItemUnit)mItem.Unit, mItem.Value);
 
             string path = GetMementoPath(mItem).ToLower();
 
@@ -419,7 +415,6 @@ namespace Rendario.Imaging
         {
             gen.IMementoItem mParent = mItem.Parent;
             string path = mItem.Name;
-            string current = mItem.Name;
             while (mParent != null)
             {
                 path = mParent.Name + "." + path;
@@ -427,7 +422,7 @@ namespace Rendario.Imaging
             }
             if (path.StartsWith("Detectors", StringComparison.Ordinal))
             {
-                path = "Detectors." + current;
+                path = "Detectors." + mItem.Name;
             }
             return path;
         }
@@ -436,26 +431,21 @@ namespace Rendario.Imaging
         {
             //First set up a new Memento
             gen.MementoItemCollection mc = new gen.MementoItemCollection();
-            var mcValues = m.Items.Values;
-            foreach (MementoItem ev in mcValues)
+            foreach (MementoItem ev in m.Items.Values)
             {
                 if (ev.Unit == MementoItemUnit.MementoSection)
                 {
-                    gen.MementoItemCollection coll = new gen.MementoItemCollection();
-                    mc.AddSection(ev.Name, CreateMementoCollectionForCom(coll, (MementoItemSection)ev.Value));
+                    mc.AddSection(ev.Name, CreateMementoCollectionForCom(new gen.MementoItemCollection(), (MementoItemSection)ev.Value));
                 }
                 else
                 {
-                    gen.enMementoItemUnit eMementoUnit = (gen.enMementoItemUnit)ev.Unit;
-                    mc.AddItem(ev.Name, eMementoUnit, ev.Value);
+                    mc.AddItem(ev.Name, (gen.enMementoItemUnit)ev.Unit, ev.Value);
                 }
             }
 
             //Next, create a Memento
             gen.MementoFactory factory = new gen.MementoFactory();
-            gen.IMemento memento = factory.CreateMemento(mc);
-
-            return memento;
+            return factory.CreateMemento(mc);
         }
 
         private static gen.MementoItemCollection CreateMementoCollectionForCom(gen.MementoItemCollection coll, MementoItemSection mementoItems)
@@ -464,13 +454,11 @@ namespace Rendario.Imaging
             {
                 if (s.Unit == MementoItemUnit.MementoSection)
                 {
-                    gen.MementoItemCollection icoll = new gen.MementoItemCollection();
-                    coll.AddSection(s.Name, CreateMementoCollectionForCom(icoll, (MementoItemSection)s.Value));
+                    coll.AddSection(s.Name, CreateMementoCollectionForCom(new gen.MementoItemCollection(), (MementoItemSection)s.Value));
                 }
                 else
                 {
-                    gen.enMementoItemUnit vtMemUnit = (gen.enMementoItemUnit)s.Unit;
-                    coll.AddItem(s.Name, vtMemUnit, s.Value);
+                    coll.AddItem(s.Name, (gen.enMementoItemUnit)s.Unit, s.Value);
                 }
             }
 
