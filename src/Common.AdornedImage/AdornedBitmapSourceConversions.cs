@@ -10,14 +10,12 @@ namespace Rendario.Imaging
     {
         public static AdornedBitmapSource ToAdornedBitmapSource(this RawImage rawImage)
         {
-            var adornedBitmapSource = new AdornedBitmapSource() { Image = CopyRawImageToBitmapSource(rawImage) };
-            return adornedBitmapSource;
+            return new AdornedBitmapSource() { Image = CopyRawImageToBitmapSource(rawImage) };
         }
 
         public static IAdornedBitmapSource ToIAdornedBitmapSource(this RawImage rawImage)
         {
-            var adornedBitmapSource = new AdornedBitmapSource() { Image = CopyRawImageToBitmapSource(rawImage) };
-            return adornedBitmapSource;
+            return new AdornedBitmapSource() { Image = CopyRawImageToBitmapSource(rawImage) };
         }
 
         public static RawImage ToRawImage(this AdornedBitmapSource adornedBitmapSource)

@@ -101,7 +101,7 @@ namespace Rendario.Imaging
                 this.unit = (MementoItemUnit) miu.Deserialize(reader);
                 if (this.unit == MementoItemUnit.MementoSection)
                 {
-                    this.mementoValue = (MementoItemSection) mis.Deserialize(reader);
+                    this.mementoValue = mis.Deserialize(reader);
                 }
                 else
                 {
