@@ -376,7 +376,7 @@ namespace Rendario.Imaging.IO
         {
             string rawMetadata = null;
             string rawContext = null;
-            RawImage image = null; ;
+            RawImage image = null;
 
             using (Stream imageStreamSource = new FileStream(packageFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
@@ -420,7 +420,7 @@ namespace Rendario.Imaging.IO
                 }
 
             }
-            catch { };
+            catch { }
 
             return new AdornedImage(image, context, metadataQuantified)
             {
@@ -480,7 +480,7 @@ namespace Rendario.Imaging.IO
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-            };
+            }
 
             return new AdornedImage(image, context, metadataQuantified)
             {
